@@ -74,12 +74,12 @@ public static partial class DiagnosticEngine
             "Health Summary",
             "RigCheck Score",
             $"{summary.OverallScore}/100 — {summary.OverallStatus}",
-            severity: ToSeverity(summary.OverallLevel));
+            Severity: ToSeverity(summary.OverallLevel));
         reportSpan[3] = new SpecItem(
             "Health Summary",
             "Plain-English summary",
             summary.OverallSummary,
-            severity: ToSeverity(summary.OverallLevel));
+            Severity: ToSeverity(summary.OverallLevel));
 
         var results = report;
         foreach (var card in summary.HealthCards)
@@ -88,7 +88,7 @@ public static partial class DiagnosticEngine
                 "Health Summary",
                 card.Name,
                 $"{card.Status} ({card.Score}/100) — {card.Summary}",
-                severity: ToSeverity(card.Level)));
+                Severity: ToSeverity(card.Level)));
         }
 
         if (summary.Issues.Count == 0)
@@ -97,7 +97,7 @@ public static partial class DiagnosticEngine
                 "Problems",
                 "Result",
                 "No urgent problems were found in the available readings.",
-                severity: SpecSeverity.Information));
+                Severity: SpecSeverity.Information));
         }
         else
         {
@@ -107,7 +107,7 @@ public static partial class DiagnosticEngine
                     "Problems",
                     issue.Title,
                     $"Priority: {issue.ActionPriority} | What it means: {issue.WhatItMeans} | Why it matters: {issue.WhyItMatters} | What to do: {issue.RecommendedAction} | Confidence: {issue.Confidence} | Evidence: {issue.Evidence}",
-                    severity: ToSeverity(issue.Level)));
+                    Severity: ToSeverity(issue.Level)));
             }
         }
 
@@ -117,7 +117,7 @@ public static partial class DiagnosticEngine
                 "Upgrade Advice",
                 recommendation.Title,
                 $"{recommendation.Recommendation} | Evidence: {recommendation.Evidence} | Expected benefit: {recommendation.ExpectedBenefit} | Confidence: {recommendation.Confidence}",
-                severity: recommendation.IsRecommended ? SpecSeverity.Warning : SpecSeverity.Information));
+                Severity: recommendation.IsRecommended ? SpecSeverity.Warning : SpecSeverity.Information));
         }
 
         foreach (var metric in liveMetricCards ?? [])
@@ -126,7 +126,7 @@ public static partial class DiagnosticEngine
                 "Live Session",
                 metric.Label,
                 $"Current: {metric.DisplayValue} | {metric.RangeText} | {metric.Detail}",
-                severity: SpecSeverity.Information));
+                Severity: SpecSeverity.Information));
         }
 
         return results.Where(item => !string.IsNullOrWhiteSpace(item.Value))
@@ -596,7 +596,7 @@ public static partial class DiagnosticEngine
                 memory is null ? "The installed capacity could not be confirmed." : "Installed memory is approximately " + memory.Value.ToString("0.#", CultureInfo.CurrentCulture) + " GB and no sustained pressure was confirmed.",
                 "You probably do not need to spend money on RAM right now.",
                 DiagnosticConfidence.Medium,
-                isRecommended: false));
+                IsRecommended: false));
         }
 
         var lowestFreeSpace = specs
@@ -623,7 +623,7 @@ public static partial class DiagnosticEngine
                 lowestFreeSpace is null ? "RigCheck could not measure free space on a drive, so it cannot give storage buying advice yet." : "All measured drives have more than " + lowestFreeSpace.Value.ToString("0.#", CultureInfo.CurrentCulture) + "% free space.",
                 "You probably do not need to spend money on storage right now.",
                 DiagnosticConfidence.Medium,
-                isRecommended: false));
+                IsRecommended: false));
         }
 
         var cpuHistory = GetHistoryAverage(liveCards, "cpu-usage");
@@ -661,7 +661,7 @@ public static partial class DiagnosticEngine
                     : $"The CPU averaged {cpuHistory:0.#}% and the graphics card {gpuHistory:0.#}%; neither was clearly holding the other back.",
                 "This helps avoid an expensive upgrade based on a short or idle reading.",
                 DiagnosticConfidence.High,
-                isRecommended: false));
+                IsRecommended: false));
         }
 
         return recommendations;

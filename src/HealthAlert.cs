@@ -2,6 +2,20 @@ using System.Collections.Generic;
 
 namespace RigCheck;
 
+public enum DiagnosticLevel
+{
+    Healthy,
+    Information,
+    Attention,
+    ActionRequired
+}
+
+public enum DiagnosticConfidence
+{
+    Medium,
+    High
+}
+
 public sealed record HealthCard(
     string Name,
     string Status,
@@ -43,7 +57,7 @@ public sealed record UpgradeRecommendation(
     string Evidence,
     string ExpectedBenefit,
     DiagnosticConfidence Confidence,
-    bool IsRecommended);
+    bool IsRecommended = true);
 
 public sealed record DiagnosticSummary(
     string OverallStatus,

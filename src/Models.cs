@@ -2,6 +2,13 @@ using System.Globalization;
 
 namespace RigCheck;
 
+public enum SpecSeverity
+{
+    Information,
+    Warning,
+    Error
+}
+
 public sealed record SpecItem(string Category, string Name, string Value, bool IsSensitive = false, SpecSeverity Severity = SpecSeverity.Information);
 public sealed record ScanProgress(int CompletedSteps, int TotalSteps, string StepName)
 {
@@ -25,6 +32,8 @@ public sealed record LiveMetricReading(
     public string DisplayValue => Value is { } value
         ? (value.ToString("0.#", CultureInfo.CurrentCulture) + " " + Unit).TrimEnd()
         : "Unavailable";
+
+    public bool HasValue => Value.HasValue;
 }
 
 public sealed record LiveSensorSnapshot(

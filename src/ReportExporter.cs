@@ -4,7 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using PdfSharp.Snippets.Font;
 
 namespace RigCheck;
 
@@ -21,6 +23,13 @@ internal static class ReportExporter
         MaxDepth = 16,
     };
 
+    static ReportExporter()
+    {
+        // The PDF writer asks for Segoe UI: Windows' own copy where it exists, PDFsharp's built-in fonts elsewhere.
+        GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        GlobalFontSettings.FallbackFontResolver = new FailsafeFontResolver();
+    }
+
     public static async Task ExportAsync(IEnumerable<SpecItem> specs,
                                          string filePath,
                                          ExportOptions options,
@@ -35,7 +44,7 @@ internal static class ReportExporter
             var rtf = await Task.Run(() => EditableReportExporter.BuildRtf(items, options, cancellationToken), cancellationToken);
             await File.WriteAllTextAsync(filePath,
                                          rtf,
-                                         Encoding.UTF8,
+                                         Encoding.ASCII,
                                          cancellationToken);
             return;
         }
@@ -78,6 +87,23 @@ internal static class ReportExporter
             return;
         }
 
+        var format = extension.ToLowerInvariant();
+        var text = format switch
+        {
+            ".html" => BuildHtmlExport(items, options),
+            ".json" => BuildJsonExport(items),
+            ".txt" => BuildTextExport(items, options),
+            ".csv" => BuildCsvExport(items),
+            _ => null,
+        };
+        if (text is not null)
+        {
+            // JSON readers reject a byte-order mark; spreadsheets need it to read a CSV file as UTF-8.
+            var encoding = format == ".json" ? new UTF8Encoding(false) : Encoding.UTF8;
+            await File.WriteAllTextAsync(filePath, text, encoding, cancellationToken);
+            return;
+        }
+
         try
         {
             await Task.Run(() => BuildPdfExport(items, temporaryPath, options, cancellationToken), cancellationToken);
@@ -109,6 +135,18 @@ internal static class ReportExporter
         catch (UnauthorizedAccessException accessException)
         {
             throw new InvalidOperationException("The PDF could not be saved completely. Is the destination read-only, locked, or unavailable?", accessException);
+        }
+    }
+
+    private static void TryDelete(string path)
+    {
+        try
+        {
+            File.Delete(path);
+        }
+        catch
+        {
+            // A half-written temporary file that cannot be removed must not hide the original error.
         }
     }
 

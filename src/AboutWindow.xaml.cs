@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace RigCheck;
+
+internal partial class AboutWindow : Window
+{
+    public AboutWindow(Window owner)
+    {
+        InitializeComponent();
+        Owner = owner;
+        VersionText.Text = "Version " + UpdateChecker.CurrentVersion.ToString(3);
+    }
+}
