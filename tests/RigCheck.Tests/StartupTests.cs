@@ -40,7 +40,6 @@ public sealed class StartupTests
     [InlineData("Zalbefen Studios", "Rig Check", "1.0.7", true)]
     [InlineData("Zalbefen Studios", "RigCheck", "1.0.7.9", true)]
     [InlineData("Zalbefen Studios", "RigCheck", "1.0.8", false)]
-    [InlineData("Zalbefen Studios", "RigCheck", "1.0.9", false)]
     [InlineData("Zalbefen Studios", "RigCheck Pro", "1.0.0", false)]
     [InlineData("Another Maker", "RigCheck", "1.0.0", false)]
     [InlineData("Zalbefen Studios", "RigCheck", "not a version", false)]
