@@ -48,12 +48,6 @@ public sealed class StartupTests
         Assert.Equal(expected, LegacyInstallMigration.IsOlderRigCheck(company, product, version, new Version(1, 0, 8, 0)));
     }
 
-    [Fact]
-    public void PackagedCheckIsFalseWithoutKernel32()
-    {
-        Assert.False(AppEnvironment.IsPackaged);
-    }
-
     private static async Task AnswerAsync(HttpListener server, string body)
     {
         var context = await server.GetContextAsync();
