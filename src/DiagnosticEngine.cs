@@ -628,10 +628,8 @@ public static partial class DiagnosticEngine
 
         var cpuHistory = GetHistoryAverage(liveCards, "cpu-usage");
         var gpuHistory = GetHistoryAverage(liveCards, "gpu-usage");
-        var availableSamples = liveCards
-            .Where(card => card.Key is "cpu-usage" or "gpu-usage")
-            .DefaultIfEmpty()
-            .Min(card => card?.History.Count ?? 0);
+        var availableSamples = new[] { "cpu-usage", "gpu-usage" }
+            .Min(key => liveCards.FirstOrDefault(card => card.Key == key)?.History.Count ?? 0);
 
         if (availableSamples >= 6 && cpuHistory >= 90 && gpuHistory < 80)
         {

@@ -199,7 +199,7 @@ internal static class ReportExporter
 
     internal static string ProtectSpreadsheetFormula(string? value)
     {
-        if (string.IsNullOrEmpty(value)) return value!;
+        if (string.IsNullOrEmpty(value)) return string.Empty;
         var index = 0;
         while (index < value.Length && char.IsWhiteSpace(value[index])) index++;
         if (index >= value.Length) return value;

@@ -65,6 +65,15 @@ public sealed class ReportExporterTests : IDisposable
     }
 
     [Fact]
+    public async Task CsvWritesANullValueAsEmpty()
+    {
+        var path = Path.Combine(_folder, "report.csv");
+        await ReportExporter.ExportAsync([new SpecItem("Network", "Wi-Fi Note", null!)], path, new ExportOptions(false, "Test Report"), CancellationToken.None);
+
+        Assert.Contains("\"Network\",\"Wi-Fi Note\",\"\",\"Information\"", await File.ReadAllTextAsync(path));
+    }
+
+    [Fact]
     public async Task RtfEscapesNonAsciiAndBraces()
     {
         var items = Items.Append(new SpecItem("Notes", "Path", @"{C:\Temp}"));
