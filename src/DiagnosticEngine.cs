@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace RigCheck;
@@ -65,23 +64,21 @@ public static partial class DiagnosticEngine
             ?? FindReportValue(source, "Windows", "Edition")
             ?? FindReportValue(source, "Operating System", "Caption")
             ?? "Windows PC";
-        var report = new List<SpecItem>(capacity: 4);
-        CollectionsMarshal.SetCount(report, 4);
-        var reportSpan = CollectionsMarshal.AsSpan(report);
-        reportSpan[0] = new SpecItem("PC Summary", "Computer", computerName);
-        reportSpan[1] = new SpecItem("PC Summary", "Operating system", operatingSystem);
-        reportSpan[2] = new SpecItem(
-            "Health Summary",
-            "RigCheck Score",
-            $"{summary.OverallScore}/100 — {summary.OverallStatus}",
-            Severity: ToSeverity(summary.OverallLevel));
-        reportSpan[3] = new SpecItem(
-            "Health Summary",
-            "Plain-English summary",
-            summary.OverallSummary,
-            Severity: ToSeverity(summary.OverallLevel));
-
-        var results = report;
+        List<SpecItem> results =
+        [
+            new SpecItem("PC Summary", "Computer", computerName),
+            new SpecItem("PC Summary", "Operating system", operatingSystem),
+            new SpecItem(
+                "Health Summary",
+                "RigCheck Score",
+                $"{summary.OverallScore}/100 — {summary.OverallStatus}",
+                Severity: ToSeverity(summary.OverallLevel)),
+            new SpecItem(
+                "Health Summary",
+                "Plain-English summary",
+                summary.OverallSummary,
+                Severity: ToSeverity(summary.OverallLevel))
+        ];
         foreach (var card in summary.HealthCards)
         {
             results.Add(new SpecItem(
