@@ -42,12 +42,12 @@ internal static class LegacyInstallMigration
             }
 
             using (var key = Registry.CurrentUser.OpenSubKey(Key))
-                if (key is { } v
-                    && v.GetValue("InstallLocation") is string installed
+                if (key is not null
+                    && key.GetValue("InstallLocation") is string installed
                     && string.Equals(Path.GetFullPath(installed), root, StringComparison.OrdinalIgnoreCase)
-                    && v.GetValue("Publisher") as string == "Zalbefen Studios")
+                    && key.GetValue("Publisher") as string == "Zalbefen Studios")
                 {
-                    v.Close();
+                    key.Close();
                     Registry.CurrentUser.DeleteSubKeyTree(Key, false);
                 }
 
