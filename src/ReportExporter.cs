@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -152,7 +151,7 @@ internal static class ReportExporter
 
     public static string BuildTextExport(IEnumerable<SpecItem> specs, ExportOptions? options = null)
     {
-        options ??= new ExportOptions(true, "RigCheck Report");
+        options ??= new ExportOptions();
         var builder = new StringBuilder();
         builder.AppendLine(options.ReportTitle);
         builder.AppendLine(new string('=', options.ReportTitle.Length));
@@ -240,7 +239,7 @@ internal static class ReportExporter
                .Append(System.Net.WebUtility.HtmlEncode(options.ReportTitle)).AppendLine("</title>");
         builder.AppendLine("<style>body{font-family:Segoe UI,Arial,sans-serif;margin:2rem;color:#0f172a;background:#f8fafc}main{max-width:1100px;margin:auto}h1{margin-bottom:.25rem}.meta{color:#64748b;margin-bottom:2rem}section{background:#fff;border:1px solid #d8e1ec;border-radius:14px;margin:1rem 0;padding:1rem 1.25rem}table{width:100%;border-collapse:collapse}th,td{text-align:left;padding:.6rem;border-bottom:1px solid #e2e8f0;vertical-align:top}th{width:32%;color:#0369a1}.warning{color:#b45309}.error{color:#b91c1c}@media print{body{background:#fff;margin:0}section{break-inside:avoid}}</style></head><body><main>");
         builder.Append("<h1>").Append(System.Net.WebUtility.HtmlEncode(options.ReportTitle)).AppendLine("</h1>");
-        builder.Append("<div class=\"meta\"><strong>RigCheck by Zalbefen Studios</strong><br>Created ")
+        builder.Append("<div class=\"meta\"><strong>").Append(ApplicationName).Append("</strong><br>Created ")
                .Append(System.Net.WebUtility.HtmlEncode(DateTimeOffset.Now.ToString("G")))
                .Append("<br><a href=\"").Append(Website).Append("\">").Append(Website).AppendLine("</a></div>");
         foreach (var group in specs.GroupBy(spec => spec.Category, StringComparer.OrdinalIgnoreCase))
