@@ -1,12 +1,3 @@
-using System.Collections.Generic;
-using System.Text.Json;
-using System.Security.Principal;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.Http;
-using LibreHardwareMonitor.Hardware;
-
 namespace RigCheck;
 
 internal sealed record WmiRecord(
